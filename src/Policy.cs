@@ -8,8 +8,8 @@ using System.Text.RegularExpressions;
 
 namespace ACGLight {
     public static class Policy {
-        public const string Main = "https://main-site.example/";
-        public const string Backup = "https://backup-site.example/";
+        public const string Main = "https://selrorel.com/";
+        public const string Backup = "https://cyvatia.com/";
         /// <summary>
         /// Returns null for relative addresses, non-http(s) schemes or any user-info part, and
         /// every check below treats null as false.
@@ -24,13 +24,13 @@ namespace ACGLight {
         }
         public static bool Site(Uri u) {
             return u != null && u.Scheme == "https" && u.IsDefaultPort
-                && (u.IdnHost == "main-site.example" || u.IdnHost == "www.main-site.example");
+                && (u.IdnHost == "selrorel.com" || u.IdnHost == "www.selrorel.com");
         }
         /// <summary>
         /// Unlike Site, this accepts any scheme and port.
         /// </summary>
         public static bool Alternate(Uri u) {
-            return u != null && (u.IdnHost == "backup-site.example" || u.IdnHost == "www.backup-site.example");
+            return u != null && (u.IdnHost == "cyvatia.com" || u.IdnHost == "www.cyvatia.com");
         }
         public static bool AllowedAddressPage(string method, string address) {
             Uri u = Web(address);
