@@ -53,8 +53,8 @@ public sealed class Site : IDisposable
             {
                 HttpListenerContext c;
                 try { c = listener.GetContext(); } catch (Exception) { return; }
-                try { serve(c.Request, c.Response); } catch (Exception) { c.Response.StatusCode = 500; }
-                finally { c.Response.Close(); }
+                // A reader that stopped loading leaves a closed connection behind.
+                try { serve(c.Request, c.Response); c.Response.Close(); } catch (Exception) { c.Response.Abort(); }
             }
         }) { IsBackground = true }.Start();
     }

@@ -28,17 +28,20 @@ namespace Microsoft.Web.WebView2.Core;
 public class CoreWebView2
 {
     /// <summary>
-    /// Runs before the page's own scripts: the calls that AngleSharp.Js lacks reach the host.
+    /// Runs before the page's own scripts: what AngleSharp.Js lacks (top while parsing, inline
+    /// click handlers, fullscreen, popups, notifications) is filled in or reaches the host.
     /// </summary>
     const string bootstrap = """
         (()=>{
+          if(typeof top==='undefined')window.top=window;
+          document.addEventListener('DOMContentLoaded',()=>{for(const e of document.querySelectorAll('[onclick]'))e.click=new Function(e.getAttribute('onclick'));});
           Object.getPrototypeOf(Object.getPrototypeOf(document.documentElement)).requestFullscreen=function(){__fullscreen(true)};
           document.exitFullscreen=()=>__fullscreen(false);
           window.open=u=>{__open(String(u))};
           window.Notification={requestPermission:()=>Promise.resolve(__permission())};
         })();
         """;
-    static readonly Dictionary<string, string> hosts = (System.Environment.GetEnvironmentVariable("WEBVIEW2_HOSTS") ?? "")
+    readonly Dictionary<string, string> hosts = (System.Environment.GetEnvironmentVariable("WEBVIEW2_HOSTS") ?? "")
         .Split(new[] { ' ', ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('='))
         .Where(p => p.Length == 2).ToDictionary(p => p[0].ToLowerInvariant(), p => p[1]);
     readonly HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(30) };
