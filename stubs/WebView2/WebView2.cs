@@ -21,7 +21,7 @@ public class CoreWebView2CreationProperties
 
 public class WebView2 : Control
 {
-    readonly Label heading = new() { Dock = DockStyle.Top, Height = 56, Padding = new Padding(12, 6, 12, 6) };
+    readonly Label heading = new() { Dock = DockStyle.Top, Height = 56, Padding = new Padding(12, 6, 12, 6), UseMnemonic = false };
     readonly ListBox list = new() { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.None };
     IHtmlAnchorElement[] anchors = [];
     public CoreWebView2CreationProperties? CreationProperties { get; set; }
