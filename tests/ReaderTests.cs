@@ -121,6 +121,7 @@ public class ReaderTests
         try { for (int i = 0; i < 300 && !Directory.Exists(folder); i++) Thread.Sleep(100); }
         finally { if (!p.HasExited) p.Kill(); else throw new Exception(p.StandardError.ReadToEnd()); }
         Assert.True(Directory.Exists(folder));
+        Directory.Delete(Path.GetDirectoryName(folder), true);
     }
 
     [Fact]
@@ -224,9 +225,14 @@ public class ReaderTests
         r.Link(AddressPage);
         r.Until(() => r.Source == AddressPage && r.Web != main, "address view again");
         r.Link(AddressPage + "?from=reader");
+        r.Link(AddressPage + "frame");
+        r.Until(() => r.Source == AddressPage + "frame", "plain address-page link loads");
+        r.Script("document.title='changed'");
         r.Key(Keys.F5);
-        Thread.Sleep(500);
-        Assert.Equal(AddressPage, r.Source);
+        r.Until(() => r.Script("document.title") != "\"changed\"", "reload");
+        Assert.Equal(AddressPage + "frame", r.Source);
+        r.Key(Keys.Alt | Keys.Left);
+        r.Until(() => r.Source == AddressPage, "back with history stays in the view");
         r.Link(Home);
         r.Until(() => r.Web == main && r.Source == Home, "main-site link returns home");
     }

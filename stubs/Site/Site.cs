@@ -102,6 +102,7 @@ public sealed class Site : IDisposable
             <p><a href="https://selrorel.com/">selrorel.com</a></p>
             <p><a href="https://cyvatia.com/?from=reader">带参数的地址</a></p>
             <p><a href="https://example.org/">其他网站</a></p>
+            <p><a href="/frame">框架页</a></p>
             <iframe src="/frame"></iframe>
             </body></html>
             """);

@@ -228,7 +228,8 @@ public class CoreWebView2
         Document = await browsing.OpenAsync(r => r.Content(head + body).Address(uri), cancel);
         Source = uri;
         if (entry is int i) { index = i; history[i] = uri; }
-        else { history.RemoveRange(index + 1, history.Count - index - 1); history.Add(uri); index++; }
+        // As in Chromium, loading the current entry's address again replaces that entry.
+        else if (index < 0 || history[index] != uri) { history.RemoveRange(index + 1, history.Count - index - 1); history.Add(uri); index++; }
         HistoryChanged?.Invoke(this, EventArgs.Empty);
         Changed?.Invoke();
     }
