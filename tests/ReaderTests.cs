@@ -117,7 +117,8 @@ public class ReaderTests
     {
         var name = "p" + Guid.NewGuid().ToString("N").Substring(0, 8);
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ACG-Light", "Tests", name, "Main");
-        using var p = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ACGLight.exe")}\" --test-profile={name}") { UseShellExecute = false, RedirectStandardError = true });
+        using var p = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ACGLight.exe")}\" --test-profile={name}")
+        { UseShellExecute = false, RedirectStandardError = true, Environment = { ["WEBVIEW2_HOSTS"] = "selrorel.com=127.0.0.1:1 cyvatia.com=127.0.0.1:1" } });
         try { for (int i = 0; i < 300 && !Directory.Exists(folder); i++) Thread.Sleep(100); }
         finally { if (!p.HasExited) p.Kill(); else throw new Exception(p.StandardError.ReadToEnd()); }
         Assert.True(Directory.Exists(folder));
