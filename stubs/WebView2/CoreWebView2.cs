@@ -155,7 +155,6 @@ public class CoreWebView2
         int status = 0;
         try
         {
-            HttpResponseMessage? answer = null;
             string body = "";
             for (int hop = 0; ; hop++)
             {
@@ -170,7 +169,7 @@ public class CoreWebView2
                     body = given.Content is null ? "" : await new StreamReader(given.Content).ReadToEndAsync();
                     break;
                 }
-                answer = await Fetch(new Uri(uri), cancel.Token);
+                var answer = await Fetch(new Uri(uri), cancel.Token);
                 status = (int)answer.StatusCode;
                 var location = answer.Headers.Location;
                 if (status is >= 300 and < 400 && location is not null && hop < 20) { uri = new Uri(new Uri(uri), location).AbsoluteUri; continue; }
