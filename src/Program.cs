@@ -129,7 +129,9 @@ internal sealed class Reader : Form
     {
         var web = new WebView2 { CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = Path.Combine(profile, backup ? "AddressPage" : "Main"), IsInPrivateModeEnabled = backup }, Dock = DockStyle.Fill, Visible = false, AllowExternalDrop = false };
         stage.Controls.Add(web);
-        await web.EnsureCoreWebView2Async();
+        // A view that fails to start leaves the stage again, so each retry doesn't add another.
+        try { await web.EnsureCoreWebView2Async(); }
+        catch (Exception) { stage.Controls.Remove(web); web.Dispose(); throw; }
         var c = web.CoreWebView2;
         // Chained assignment: all five settings become false.
         c.Settings.AreHostObjectsAllowed = c.Settings.IsWebMessageEnabled = c.Settings.AreDevToolsEnabled = c.Settings.IsGeneralAutofillEnabled = c.Settings.IsPasswordAutosaveEnabled = false;
