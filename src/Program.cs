@@ -366,7 +366,7 @@ internal sealed class Reader : Form
         Switch(primary);
         // The leading slash is trimmed before appending to the site root. For example, "/?s=abc"
         // becomes the root followed by "?s=abc".
-        primary.CoreWebView2.Navigate("https://selrorel.com/" + path.TrimStart('/'));
+        primary.CoreWebView2.Navigate(Policy.Main + path.TrimStart('/'));
     }
     async void OpenBackup()
     {
@@ -383,7 +383,7 @@ internal sealed class Reader : Form
             // site wins.
             if (!openingBackup || IsDisposed) return;
             Switch(alternate);
-            alternate.CoreWebView2.Navigate("https://cyvatia.com/");
+            alternate.CoreWebView2.Navigate(Policy.Backup);
         }
         catch (Exception)
         {
@@ -411,7 +411,7 @@ internal sealed class Reader : Form
                 // Reloads the backup view's current address only if Policy.AllowedAddressPage
                 // still accepts it, and otherwise loads the backup root.
                 current.CoreWebView2.Navigate(Policy.AllowedAddressPage("GET", currentAddress)
-                    ? currentAddress : "https://cyvatia.com/");
+                    ? currentAddress : Policy.Backup);
             }
             else current.Reload();
         }
