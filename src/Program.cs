@@ -94,7 +94,7 @@ internal sealed class Reader : Form
         if (current is null || !ReferenceEquals(current, primary) || !Policy.Site(Policy.Web(current.CoreWebView2.Source))) return;
         // The origin is checked again inside the page, because the page may have changed since
         // Source was read. Script failures are swallowed because there is nothing to recover.
-        try { await current.CoreWebView2.ExecuteScriptAsync("(()=>{if(['https://selrorel.com','https://www.selrorel.com'].includes(location.origin)){const a=[...document.querySelectorAll('.rollbar .actions a[href]')].find(a=>a.textContent.includes('客服')&&/^https?:$/.test(a.protocol));if(a)a.click();}})()"); }
+        try { await current.CoreWebView2.ExecuteScriptAsync("(()=>{if(['https://selrorel.com','https://www.selrorel.com'].includes(location.origin)){const a=" + contactLink + ";if(a)a.click();}})()"); }
         catch (InvalidOperationException) { } catch (COMException) { }
     }
 
@@ -261,7 +261,7 @@ internal sealed class Reader : Form
                     Later(() => { if (ReferenceEquals(this.current, web) && lastId == marker) Go(next); });
                     return;
                 }
-                const string contact = "!!([...document.querySelectorAll('.rollbar .actions a[href]')].find(a=>a.textContent.includes('客服')&&/^https?:$/.test(a.protocol)))";
+                const string contact = "!!(" + contactLink + ")";
                 var support = await c.ExecuteScriptAsync(contact);
                 // The contact tile appears only when the page has an http or https contact link.
                 if (!IsDisposed && ReferenceEquals(this.current, web) && marker == lastId) this.support.Visible = support == "true";
