@@ -239,7 +239,7 @@ internal sealed class Reader : Form
             try
             {
                 var result = await c.ExecuteScriptAsync(check);
-                if (IsDisposed || !ReferenceEquals(this.current, web) || marker != lastId) return;
+                if (IsDisposed || !ReferenceEquals(current, web) || marker != lastId) return;
                 authenticated = result == "true";
                 account.Text = authenticated ? "个人中心" : "登录";
                 var page = address.AbsolutePath.TrimEnd('/');
@@ -258,13 +258,13 @@ internal sealed class Reader : Form
                     var next = accountPage; accountPage = ""; awaitingLogin = false;
                     // Deferred, and skipped if a newer navigation or view took over in the
                     // meantime.
-                    Later(() => { if (ReferenceEquals(this.current, web) && lastId == marker) Go(next); });
+                    Later(() => { if (ReferenceEquals(current, web) && lastId == marker) Go(next); });
                     return;
                 }
                 const string contact = "!!(" + contactLink + ")";
-                var support = await c.ExecuteScriptAsync(contact);
+                var hasContact = await c.ExecuteScriptAsync(contact);
                 // The contact tile appears only when the page has an http or https contact link.
-                if (!IsDisposed && ReferenceEquals(this.current, web) && marker == lastId) this.support.Visible = support == "true";
+                if (!IsDisposed && ReferenceEquals(current, web) && marker == lastId) support.Visible = hasContact == "true";
             }
             catch (InvalidOperationException) { }
             catch (COMException) { }
