@@ -1,6 +1,6 @@
 /*
- * One test a job (../shared/JOBS.md): the reader built as Main builds it, driven through Go, its
- * tiles, keys and the view's link list, against the stub sites on free loopback ports.
+ * The reader built as Main builds it, driven through Go, its tiles, keys and the view's link list,
+ * against the stub sites on free loopback ports.
  */
 using Microsoft.Web.WebView2.WinForms;
 using Stubs;
